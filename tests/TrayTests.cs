@@ -34,14 +34,17 @@ namespace RocketScanService.Tests
         {
             using (var env = new TestEnv())
             {
-                var config = new ScanConfig
-                {
-                    Backend = "folder", Scanner = "Beta", WiaDeviceId = "device-1", WiaDeviceName = "Device One",
-                    WatchFolder = env.WatchFolder, ColorMode = "bw", PaperSource = "feeder", PaperSize = "a4"
-                };
+                var config = new ScanConfig { WiaDeviceId = "device-1", WiaDeviceName = "Device One" };
 
+                // Every choice is changed: the last of each list, and a typed source and folder.
                 var form = ShowSettings(config, f =>
                 {
+                    foreach (var box in f.Controls.OfType<ComboBox>().Where(b => b.Items.Count > 0))
+                    {
+                        if (box.DropDownStyle == ComboBoxStyle.DropDownList) box.SelectedIndex = box.Items.Count - 1;
+                        else box.Text = "Beta";
+                    }
+                    f.Controls.OfType<TextBox>().Single().Text = env.WatchFolder;
                     f.Controls.OfType<NumericUpDown>().Single().Value = 150;
                     f.Controls.OfType<CheckBox>().Single().Checked = true;
                     Click(f, "Save");
