@@ -107,14 +107,9 @@ namespace RocketScanService
             return GCHandle.ToIntPtr(GCHandle.Alloc(page));
         }
 
-        private static Bitmap ImageOf(IntPtr handle)
-        {
-            return (Bitmap)GCHandle.FromIntPtr(handle).Target;
-        }
-
         public static void TWAIN_DIB_WriteToFilename(IntPtr handle, string path)
         {
-            ImageOf(handle).Save(path, ImageFormat.Png);
+            ((Bitmap)GCHandle.FromIntPtr(handle).Target).Save(path, ImageFormat.Png);
         }
 
         public static void TWAIN_FreeNative(IntPtr handle)
