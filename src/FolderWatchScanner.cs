@@ -79,21 +79,24 @@ namespace RocketScanService
                     if (!existingFiles.Contains(f))
                     {
                         foundFile = f;
-                        // A file found by this rescan is returned straight away, without the wait
-                        // for the write to finish.
-                        return foundFile;
+                        // A file found by this rescan also waits below for its write to finish.
+                        resetEvent.Set();
+                        break;
                     }
                 }
 
                 // A timeout leaves foundFile null. If events fire more than once, the last path
                 // wins.
                 resetEvent.WaitOne(timeoutMs);
-            }
 
-            if (foundFile != null)
-            {
-                // Wait for the file to be fully written
-                WaitForFileReady(foundFile, 10000);
+                // Wait for the file to be fully written. The watcher stays up meanwhile, so a temp
+                // file that is renamed once complete is followed to its final name.
+                string waited = null;
+                while (foundFile != waited)
+                {
+                    waited = foundFile;
+                    WaitForFileReady(waited, 10000);
+                }
             }
 
             return foundFile;
@@ -142,11 +145,19 @@ namespace RocketScanService
                     {
                         lock (newFiles)
                         {
+                            // A temp file renamed once complete is kept by its new name alone.
+                            newFiles.Remove(e.OldFullPath);
                             newFiles.Add(e.FullPath);
                             lastFileTime = DateTime.Now;
                             gotFirst = true;
                         }
                     }
+                };
+
+                // Where a rename is seen as a new file and a deleted one, the deleted name goes.
+                watcher.Deleted += (s, e) =>
+                {
+                    lock (newFiles) { newFiles.Remove(e.FullPath); }
                 };
 
                 // Wait for the first file

@@ -113,7 +113,8 @@ namespace RocketScanService
         }
 
         /// <summary>
-        /// Numbers passed to EZTwain: pixel type 0 is black and white, 1 is grayscale and 2 is RGB.
+        /// Numbers passed to EZTwain: pixel type 0 is black and white, 1 is grayscale and 2 is RGB;
+        /// paper sizes are TWAIN's codes, 1 for A4, 3 for US Letter and 4 for US Legal.
         /// Unknown colour or paper values fall back to colour and letter.
         /// </summary>
         public void ApplyToTwain()
@@ -138,13 +139,13 @@ namespace RocketScanService
             switch ((PaperSize ?? "").ToLower())
             {
                 case "legal":
-                    EZTwain.TWAIN_SetPaperSize(2);
+                    EZTwain.TWAIN_SetPaperSize(4);
                     break;
                 case "a4":
-                    EZTwain.TWAIN_SetPaperSize(3);
+                    EZTwain.TWAIN_SetPaperSize(1);
                     break;
                 default:
-                    EZTwain.TWAIN_SetPaperSize(1);
+                    EZTwain.TWAIN_SetPaperSize(3);
                     break;
             }
 

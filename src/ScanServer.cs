@@ -203,7 +203,10 @@ namespace RocketScanService
                     {
                         var fileData = File.ReadAllBytes(found);
                         base64 = Convert.ToBase64String(fileData);
-                        if (Path.GetExtension(found).ToLower() == ".pdf") { mime = "application/pdf"; format = "pdf"; }
+                        string extension = Path.GetExtension(found).ToLower();
+                        if (extension == ".pdf") { mime = "application/pdf"; format = "pdf"; }
+                        else if (extension == ".jpg" || extension == ".jpeg") { mime = "image/jpeg"; format = "jpeg"; }
+                        else if (extension == ".tif" || extension == ".tiff") { mime = "image/tiff"; format = "tiff"; }
                         FolderWatchScanner.CleanupFiles(new[] { found });
                     }
                 }
@@ -251,13 +254,14 @@ namespace RocketScanService
                         {
                             error = "No image acquired. Scanner may be busy or cancelled.";
                         }
-                        EZTwain.TWAIN_CloseSource();
                     }
                     catch (Exception ex) { error = ex.Message; }
+                    finally { EZTwain.TWAIN_CloseSource(); }
                 });
                 twainThread.SetApartmentState(ApartmentState.STA);
                 twainThread.Start();
-                twainThread.Join(120000);
+                if (!twainThread.Join(120000))
+                    error = "Timed out waiting for the scanner.";
             }
 
             try { if (File.Exists(tempFile)) File.Delete(tempFile); } catch { }
@@ -358,7 +362,6 @@ namespace RocketScanService
                             pageCount++;
                         }
                         EZTwain.TWAIN_EndMultipageFile();
-                        EZTwain.TWAIN_CloseSource();
 
                         if (pageCount > 0)
                         {
@@ -371,10 +374,12 @@ namespace RocketScanService
                         }
                     }
                     catch (Exception ex) { error = ex.Message; }
+                    finally { EZTwain.TWAIN_CloseSource(); }
                 });
                 twainThread.SetApartmentState(ApartmentState.STA);
                 twainThread.Start();
-                twainThread.Join(300000);
+                if (!twainThread.Join(300000))
+                    error = "Timed out waiting for the scanner.";
 
                 try { if (File.Exists(tempFile)) File.Delete(tempFile); } catch { }
             }

@@ -19,13 +19,22 @@ namespace RocketScanService.Tests
 
         /// <summary>
         /// Sends the request, drops the file into the watch folder once the server is waiting, and
-        /// returns the answer.
+        /// returns the answer. With a temp name the file is written as a scanner that renames it
+        /// once complete: held open while half of it is written, then renamed.
         /// </summary>
-        private static Dictionary<string, object> ScanWithDrop(TestEnv env, string path, string fileName, byte[] content)
+        private static Dictionary<string, object> ScanWithDrop(TestEnv env, string path, string fileName, byte[] content, string tempName = null)
         {
             var answer = Task.Run(() => env.GetJson(path));
             Thread.Sleep(1500);
-            File.WriteAllBytes(Path.Combine(env.WatchFolder, fileName), content);
+            string file = Path.Combine(env.WatchFolder, tempName ?? fileName);
+            using (var stream = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.Read))
+            {
+                stream.Write(content, 0, content.Length / 2);
+                stream.Flush();
+                if (tempName != null) Thread.Sleep(500);
+                stream.Write(content, content.Length / 2, content.Length - content.Length / 2);
+            }
+            if (tempName != null) File.Move(file, Path.Combine(env.WatchFolder, fileName));
             return answer.Result;
         }
 
@@ -87,6 +96,11 @@ namespace RocketScanService.Tests
                 Assert.Equal("pdf", answer["format"]);
                 Assert.Equal(pdf, Data(answer));
                 Assert.Equal(new[] { Path.Combine(env.WatchFolder, "old.png") }, Directory.GetFiles(env.WatchFolder));
+
+                // A temp file that the scanner renames is returned by its final name.
+                answer = ScanWithDrop(env, "/scan", "scan.pdf", pdf, "0001.tmp");
+                Assert.Equal(pdf, Data(answer));
+                Assert.Equal(new[] { Path.Combine(env.WatchFolder, "old.png") }, Directory.GetFiles(env.WatchFolder));
             }
         }
 
@@ -117,6 +131,11 @@ namespace RocketScanService.Tests
 
                 Assert.Equal(3, answer["pages"]);
                 Assert.Equal("application/pdf", answer["mimeType"]);
+                Assert.Equal(pdf, Data(answer));
+                Assert.Empty(Directory.GetFiles(env.WatchFolder));
+
+                // The temp name of a renamed file is not part of the batch.
+                answer = ScanWithDrop(env, "/scan-multipage", "batch.pdf", pdf, "0001.tmp");
                 Assert.Equal(pdf, Data(answer));
                 Assert.Empty(Directory.GetFiles(env.WatchFolder));
             }
