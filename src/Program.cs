@@ -215,14 +215,14 @@ namespace RocketScanService
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(239, 68, 68))) g.FillPolygon(b, nose);
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(59, 130, 246)))
                     g.FillEllipse(b, 14, 14, 5, 5);
-                PointF[] finLL = new PointF[] { new PointF(12, 18), new PointF(7, 25), new PointF(12, 24) };
-                using (SolidBrush b = new SolidBrush(Color.FromArgb(239, 68, 68))) g.FillPolygon(b, finLL);
-                PointF[] finRR = new PointF[] { new PointF(20, 18), new PointF(25, 25), new PointF(20, 24) };
-                using (SolidBrush b = new SolidBrush(Color.FromArgb(239, 68, 68))) g.FillPolygon(b, finRR);
-                PointF[] flameO = new PointF[] { new PointF(14, 24), new PointF(16, 29), new PointF(18, 24) };
-                using (SolidBrush b = new SolidBrush(Color.FromArgb(251, 191, 36))) g.FillPolygon(b, flameO);
-                PointF[] flameI = new PointF[] { new PointF(15, 24), new PointF(16, 27), new PointF(17, 24) };
-                using (SolidBrush b = new SolidBrush(Color.FromArgb(249, 115, 22))) g.FillPolygon(b, flameI);
+                PointF[] finLeft = new PointF[] { new PointF(12, 18), new PointF(7, 25), new PointF(12, 24) };
+                using (SolidBrush b = new SolidBrush(Color.FromArgb(239, 68, 68))) g.FillPolygon(b, finLeft);
+                PointF[] finRight = new PointF[] { new PointF(20, 18), new PointF(25, 25), new PointF(20, 24) };
+                using (SolidBrush b = new SolidBrush(Color.FromArgb(239, 68, 68))) g.FillPolygon(b, finRight);
+                PointF[] flameOuter = new PointF[] { new PointF(14, 24), new PointF(16, 29), new PointF(18, 24) };
+                using (SolidBrush b = new SolidBrush(Color.FromArgb(251, 191, 36))) g.FillPolygon(b, flameOuter);
+                PointF[] flameInner = new PointF[] { new PointF(15, 24), new PointF(16, 27), new PointF(17, 24) };
+                using (SolidBrush b = new SolidBrush(Color.FromArgb(249, 115, 22))) g.FillPolygon(b, flameInner);
                 // The HICON from GetHicon outlives the bitmap that is disposed here. The Icon only
                 // wraps the handle and is kept for the whole life of the process.
                 return Icon.FromHandle(bmp.GetHicon());
