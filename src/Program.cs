@@ -153,8 +153,7 @@ namespace RocketScanService
                     // them to the source it opens next.
                     _config.ApplyToTwain();
                     // A return of 0 means no source was opened, so nothing needs closing.
-                    int srcCount = _config.OpenScanner();
-                    if (srcCount == 0)
+                    if (_config.OpenScanner() == 0)
                     {
                         _trayIcon.ShowBalloonTip(2000, "Test Scan", "No TWAIN scanner available. Open Settings to select one.", ToolTipIcon.Warning);
                         return;

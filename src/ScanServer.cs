@@ -282,7 +282,6 @@ namespace RocketScanService
             var c = _config;
             Log(String.Format("Multi-page scan ({0}): {1}dpi, {2}", c.Backend, c.Dpi, c.ColorMode));
 
-            string tempFile;
             string base64 = null;
             string error = null;
             int pageCount = 0;
@@ -340,7 +339,7 @@ namespace RocketScanService
             }
             else
             {
-                tempFile = Path.Combine(Path.GetTempPath(), String.Format("rscan_{0}.pdf", Guid.NewGuid()));
+                string tempFile = Path.Combine(Path.GetTempPath(), String.Format("rscan_{0}.pdf", Guid.NewGuid()));
                 var twainThread = new Thread(delegate()
                 {
                     try
@@ -391,11 +390,8 @@ namespace RocketScanService
                 return;
             }
 
-            string mime = "application/pdf";
-            string format = "pdf";
-
-            SendJson(ctx.Response, String.Format("{{\"success\":true,\"data\":\"{0}\",\"mimeType\":\"{1}\",\"format\":\"{2}\",\"pages\":{3}}}",
-                base64, mime, format, pageCount));
+            SendJson(ctx.Response, String.Format("{{\"success\":true,\"data\":\"{0}\",\"mimeType\":\"application/pdf\",\"format\":\"pdf\",\"pages\":{1}}}",
+                base64, pageCount));
         }
 
         private void SendJson(HttpListenerResponse resp, string json)
