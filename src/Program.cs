@@ -35,7 +35,7 @@ namespace RocketScanService
         private NotifyIcon _trayIcon;
         private ScanServer _server;
         private ScanConfig _config;
-        private const string VERSION = "1.0.4";
+        public const string VERSION = "1.0.4";
 
         public TrayApp()
         {

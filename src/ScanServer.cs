@@ -129,7 +129,7 @@ namespace RocketScanService
                 "{{\"status\":\"ok\",\"version\":\"{7}\",\"backend\":\"{0}\",\"scanner\":\"{1}\",\"dpi\":{2},\"colorMode\":\"{3}\",\"paperSource\":\"{4}\",\"duplex\":{5},\"paperSize\":\"{6}\"}}",
                 JsonEscape(c.Backend), JsonEscape(c.GetScannerDisplayName()), c.Dpi, JsonEscape(c.ColorMode),
                 JsonEscape(c.PaperSource), c.Duplex ? "true" : "false", JsonEscape(c.PaperSize),
-                "1.0.4"));
+                TrayApp.VERSION));
         }
 
         private void HandleListScanners(HttpListenerResponse resp)
